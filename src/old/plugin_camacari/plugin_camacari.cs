@@ -167,7 +167,7 @@ namespace plugins
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
             nfsecomum.Log.WriteLine("plugin_camacari BeltaroEnviarLoteRpsSincrono "+VERSAO);
-            nfsecomum.Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
+            resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
         //ConsultarLoteRpsEnvio
@@ -302,7 +302,7 @@ namespace plugins
                     resposta = resposta.Replace("<Serie></Serie>", "<Serie>xx</Serie>");
                     if (comp != "")
                     {
-                        string path = "lotes\\" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "\\";
+                        string path = "lotes/" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "/";
                         if (DentroDaPasta("lotes", path))
                         {
                             if (!Directory.Exists(path))
@@ -313,7 +313,7 @@ namespace plugins
 
                             if (id.Count > 0)
                             {
-                                string file = path + "\\" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + id[0].ChildNodes[0].InnerText + "." + id[0].ChildNodes[1].InnerText;
+                                string file = path + "/" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + id[0].ChildNodes[0].InnerText + "." + id[0].ChildNodes[1].InnerText;
                                 if (DentroDaPasta(path, file))
                                 {
                                     StreamWriter swnfe = new StreamWriter(file);
@@ -383,8 +383,8 @@ namespace plugins
                 resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + Funcoes.FunGenericas.MontaCompNfse(respRPS, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, ref nome) + "</ConsultarNfseRpsResposta>";
                 if (nome != "")
                 {
-                    string path = "lotes\\" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "\\";
-                    string file = path + "\\" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
+                    string path = "lotes/" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "/";
+                    string file = path + "/" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
                     if (DentroDaPasta("lotes", path) && DentroDaPasta(path, file))
                     {
                         if (!Directory.Exists(path))
@@ -1663,7 +1663,7 @@ private void ConverteNfse(nfse_camacari.tcInfNfse nfseOrig, tcInfNfse nfseDest)
         
         private string BuscaNFporRPS(string cnpj, string numRps, string serRps)
         {
-            string fileNfe = "lotes\\" + cnpj + "\\" + cnpj + "." + numRps + "." + serRps;
+            string fileNfe = "lotes/" + cnpj + "/" + cnpj + "." + numRps + "." + serRps;
             string numNfe = "";
 
             if (DentroDaPasta("lotes", fileNfe) && File.Exists(fileNfe))

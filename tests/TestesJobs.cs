@@ -1,0 +1,106 @@
+using System.IO;
+using System.Xml.Serialization;
+using nfsetipos;
+using Xunit;
+
+namespace tests
+{
+    //uma prova por operacao que o plugin oferece ao integrador
+    public class TestesJobs : Ambiente
+    {
+        [Fact]
+        public void Versao_e_URLs()
+        {
+            string versao = "", producao = "", homologacao = "";
+            plugin.Versao(ref versao);
+            plugin.RetornaURLs(ref producao, ref homologacao);
+            Assert.Equal("3", versao);
+            Assert.Equal("https://sefazweb.camacari.ba.gov.br/nfse/ws", producao);
+            Assert.Equal("http://201.18.232.29/nfse/ws", homologacao);
+        }
+
+        [Fact]
+        public void EnviarLoteRps_assinado_recebe_protocolo()
+        {
+            string resposta = EnviaLote(Rps("1"), Rps("2"));
+            Assert.Equal(new[] { "1" }, Valores(resposta, "Protocolo"));
+            Assert.Equal(new[] { "7" }, Valores(resposta, "NumeroLote"));
+        }
+
+        [Fact]
+        public void Substituicao_usa_o_numero_guardado_e_consulta_pelo_rps_novo()
+        {
+            EnviaLote(Rps("1"), Rps("2"));
+            ConsultaLote("1");
+
+            string resposta = EnviaLote(Rps("3", "1"));
+            Assert.Equal(new[] { "3.A.1" }, Valores(resposta, "Protocolo"));
+
+            string nova = ConsultaLote("3.A.1");
+            Assert.Equal(new[] { "4" }, Valores(nova, "Situacao"));
+            Assert.Equal(new[] { ano + "00000000003", "3" }, Valores(nova, "Numero"));
+            Assert.Equal(new[] { "1" }, Valores(nova, "NfseSubstituida"));
+        }
+
+        [Fact]
+        public void ConsultarLoteRps_por_protocolo_da_as_nfse_e_guarda_o_numero()
+        {
+            EnviaLote(Rps("1"), Rps("2"));
+            string resposta = ConsultaLote("1");
+            Assert.Equal(new[] { "4" }, Valores(resposta, "Situacao"));
+            Assert.Equal(new[] { ano + "00000000001", "1", ano + "00000000002", "2" }, Valores(resposta, "Numero"));
+            Assert.Equal("1", File.ReadAllLines("lotes/" + CNPJ + "/" + CNPJ + ".1.A")[0]);
+        }
+
+        [Fact]
+        public void ConsultarNfseRps_da_a_CompNfse()
+        {
+            EnviaLote(Rps("1"), Rps("2"));
+            string resposta = ConsultaNfseRps("2");
+            Assert.Single(Valores(resposta, "CompNfse"));
+            Assert.Equal(new[] { ano + "00000000002", "2" }, Valores(resposta, "Numero"));
+            Assert.Equal("2", File.ReadAllLines("lotes/" + CNPJ + "/" + CNPJ + ".2.A")[0]);
+        }
+
+        [Fact]
+        public void ConsultarNfse_da_as_nfse_da_faixa()
+        {
+            EnviaLote(Rps("1"), Rps("2"), Rps("3"));
+            string resposta = ConsultaNfse(ano + "00000000002", ano + "00000000003");
+            Assert.Equal(new[] { ano + "00000000002", "2", ano + "00000000003", "3" }, Valores(resposta, "Numero"));
+        }
+
+        [Fact]
+        public void Sincrono_e_cancelamento_nao_implementados()
+        {
+            string sincrono = "", cancelamento = "";
+            plugin.BeltaroEnviarLoteRpsSincrono(Lote(Rps("1")), url, null, 1, 1, ref sincrono);
+            plugin.BeltaroCancelarNfse(new BeltaroCancelarNfseEnvio(), url, null, ref cancelamento);
+            Assert.StartsWith("<EnviarLoteRpsSincronoResposta", sincrono);
+            Assert.StartsWith("<CancelarNfseResposta", cancelamento);
+            Assert.Equal(new[] { "E99" }, Valores(sincrono, "Codigo"));
+            Assert.Equal(new[] { "E99" }, Valores(cancelamento, "Codigo"));
+        }
+
+        [Fact]
+        public void ConverteConsultarLoteRpsResposta_da_a_mesma_nfse()
+        {
+            EnviaLote(Rps("1"));
+            proxy_camacari.NfseWSService svc = new proxy_camacari.NfseWSService();
+            svc.Url = url;
+            string xml = svc.ConsultarLoteRps("", "<ConsultarLoteRpsEnvio xmlns=\"" + NS + "\"><Prestador><CpfCnpj><Cnpj>" + CNPJ + "</Cnpj></CpfCnpj></Prestador><Protocolo>1</Protocolo></ConsultarLoteRpsEnvio>");
+            nfse_camacari.ConsultarLoteRpsResposta orig = (nfse_camacari.ConsultarLoteRpsResposta)new XmlSerializer(typeof(nfse_camacari.ConsultarLoteRpsResposta)).Deserialize(new StringReader(xml));
+
+            ConsultarLoteRpsResposta dest = new plugins.plugin_camacari().ConverteConsultarLoteRpsResposta(orig);
+
+            tcInfNfse nfse = ((ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse[0].Nfse.InfNfse;
+            Assert.Equal(4, dest.Situacao);
+            Assert.Equal("1", nfse.Numero);
+            Assert.Equal(Valores(xml, "CodigoVerificacao")[0], nfse.CodigoVerificacao);
+            Assert.Equal(5.00m, nfse.ValoresNfse.ValorIss);
+            Assert.Equal(2905701, nfse.OrgaoGerador.CodigoMunicipio);
+            Assert.Equal("Suporte tecnico", nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Discriminacao);
+            Assert.Equal("12345678909", nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item);
+        }
+    }
+}
