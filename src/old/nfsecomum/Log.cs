@@ -7,7 +7,7 @@ namespace nfsecomum
     //log do integrador, na pasta corrente
     public static class Log
     {
-        public const string ARQUIVO = "integrador.log";
+        private const string ARQUIVO = "integrador.log";
         private static readonly object trava = new object();
 
         public static void WriteLine(string linha)
