@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using nfsetipos;
 using Xunit;
@@ -25,6 +26,10 @@ namespace tests
             string resposta = EnviaLote(Rps("1"), Rps("2"));
             Assert.Equal(new[] { "1" }, Valores(resposta, "Protocolo"));
             Assert.Equal(new[] { "7" }, Valores(resposta, "NumeroLote"));
+
+            string semTomador = Regex.Replace(Rps("3"), "<Tomador>.*</Tomador>", "");
+            Assert.Null(new plugins.plugin_camacari().ConverteEnviarLoteRpsEnvio(Lote(semTomador)).LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Tomador);
+            Assert.Equal(new[] { "2" }, Valores(EnviaLote(semTomador), "Protocolo"));
         }
 
         [Fact]
@@ -40,6 +45,30 @@ namespace tests
             Assert.Equal(new[] { "4" }, Valores(nova, "Situacao"));
             Assert.Equal(new[] { ano + "00000000003", "3" }, Valores(nova, "Numero"));
             Assert.Equal(new[] { "1" }, Valores(nova, "NfseSubstituida"));
+
+            string recusada = EnviaLote(Rps("4", "1"));
+            Assert.Equal(new[] { "E80" }, Valores(recusada, "Codigo"));
+            Assert.Empty(Valores(recusada, "Protocolo"));
+
+            //prestador identificado por CPF (a NFS-e 4 do RPS 5): o CPF vai como Cpf no pedido de cancelamento e no RPS novo
+            string resposta2 = "";
+            plugin.BeltaroEnviarLoteRps(PorCpf(Lote(Rps("5"))), url, certificado, ref resposta2);
+            Directory.CreateDirectory("lotes/" + CPF);
+            File.WriteAllText("lotes/" + CPF + "/" + CPF + ".5.A", "4");
+            plugin.BeltaroEnviarLoteRps(PorCpf(Lote(Rps("6", "5"))), url, certificado, ref resposta2);
+            Assert.Equal(new[] { "6.A.1" }, Valores(resposta2, "Protocolo"));
+        }
+
+        private const string CPF = "12345678909";
+
+        private static BeltaroEnviarLoteRpsEnvio PorCpf(BeltaroEnviarLoteRpsEnvio envio)
+        {
+            foreach (tcCpfCnpj cpfCnpj in new[] { envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj, envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj })
+            {
+                cpfCnpj.Item = CPF;
+                cpfCnpj.ItemElementName = ItemChoiceType.Cpf;
+            }
+            return envio;
         }
 
         [Fact]

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Threading;
 using System.Xml;
+using System.Xml.Linq;
 using System.Xml.Serialization;
 using Funcoes;
 using Xunit;
@@ -105,6 +109,42 @@ namespace tests
             Assert.Empty(Valores(rps, "CompNfse"));
             Assert.Single(Valores(faixa, "ListaMensagemRetorno"));
             Assert.Empty(Valores(faixa, "CompNfse"));
+        }
+
+        [Fact]
+        public void MensagemRetorno_sem_Correcao_chega_ao_integrador()
+        {
+            //a prefeitura pode omitir a Correcao, que e opcional: aqui um servico que so responde isso
+            servidor.Para();
+            HttpListener ouvinte = new HttpListener();
+            ouvinte.Prefixes.Add(url + "/");
+            ouvinte.Start();
+            XNamespace soap = "http://schemas.xmlsoap.org/soap/envelope/";
+            string lista = "<ListaMensagemRetorno xmlns=\"" + NS + "\"><MensagemRetorno><Codigo>E92</Codigo><Mensagem>RPS não convertido</Mensagem></MensagemRetorno></ListaMensagemRetorno>";
+            Thread atendimento = new Thread(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    HttpListenerContext contexto = ouvinte.GetContext();
+                    string operacao = contexto.Request.Headers["SOAPAction"].Trim('"').Replace("http://nfse.abrasf.org.br/", "");
+                    byte[] bytes = Encoding.UTF8.GetBytes(new XElement(soap + "Envelope", new XElement(soap + "Body",
+                        new XElement(XName.Get(operacao + "Response", "http://nfse.abrasf.org.br"), new XElement("outputXML", lista)))).ToString());
+                    contexto.Response.ContentType = "text/xml; charset=utf-8";
+                    contexto.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    contexto.Response.Close();
+                }
+            });
+            atendimento.Start();
+
+            string rps = ConsultaNfseRps("1");
+            string lote = ConsultaLote("1");
+            atendimento.Join();
+            ouvinte.Close();
+
+            Assert.Equal(new[] { "E92" }, Valores(rps, "Codigo"));
+            Assert.Empty(Valores(rps, "Correcao"));
+            Assert.Equal(new[] { "3" }, Valores(lote, "Situacao"));
+            Assert.Equal(new[] { "E92" }, Valores(lote, "Codigo"));
         }
     }
 }

@@ -97,6 +97,11 @@ namespace plugins
 
                 doc.XmlResolver = null;
                 doc.LoadXml(str);
+                if (str.Contains("ListaMensagemRetorno"))
+                {
+                    resposta = ConverteEnviarLoteRpsResposta(str, envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote);
+                    return;
+                }
                 string dataRecebimento = doc.GetElementsByTagName("DataEmissao")[0].InnerText;
 
                 XmlNodeList listaNFSNodes = doc.GetElementsByTagName("NfseSubstituidora", "*");
@@ -270,7 +275,7 @@ namespace plugins
                     foreach (XmlNode mr in listaMensagems)
                     {
                         respRPS += "<MensagemRetorno><Codigo>" + mr.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + mr.ChildNodes.Item(1).InnerText + "</Mensagem>";
-                        if (mr.ChildNodes.Item(2).InnerText != "")
+                        if (mr.ChildNodes.Item(2) != null && mr.ChildNodes.Item(2).InnerText != "")
                         {
                             respRPS += "<Correcao>" + mr.ChildNodes.Item(2).InnerText + "</Correcao>";
                         }
@@ -411,7 +416,7 @@ namespace plugins
                 foreach (XmlNode mr in listaMensagems)
                 {
                     resposta += "<MensagemRetorno><Codigo>" + mr.ChildNodes.Item(0).InnerText + "</Codigo><Mensagem>" + mr.ChildNodes.Item(1).InnerText + "</Mensagem>";
-                    if (mr.ChildNodes.Item(2).InnerText != "")
+                    if (mr.ChildNodes.Item(2) != null && mr.ChildNodes.Item(2).InnerText != "")
                     {
                         resposta += "<Correcao>" + mr.ChildNodes.Item(2).InnerText + "</Correcao>";
                     }
@@ -746,9 +751,9 @@ namespace plugins
                 InfRPSD.Prestador.CpfCnpj.Item = InfRPSO.Prestador.CpfCnpj.Item;
                 InfRPSD.Prestador.InscricaoMunicipal = InfRPSO.Prestador.InscricaoMunicipal;
 
-                InfRPSD.Tomador = new nfse_camacari.tcDadosTomador();
-                nfse_camacari.tcDadosTomador InfRPSDT = InfRPSD.Tomador;
-                tcDadosTomador InfRPSOT = InfRPSO.Tomador;
+                InfRPSD.Tomador = InfRPSO.Tomador == null ? null : new nfse_camacari.tcDadosTomador();
+                nfse_camacari.tcDadosTomador InfRPSDT = InfRPSD.Tomador ?? new nfse_camacari.tcDadosTomador();
+                tcDadosTomador InfRPSOT = InfRPSO.Tomador ?? new tcDadosTomador();
                 if (InfRPSOT.IdentificacaoTomador != null)
                 {
                     InfRPSDT.IdentificacaoTomador = new nfse_camacari.tcIdentificacaoTomador();
@@ -974,10 +979,12 @@ namespace plugins
             dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_camacari.tcCpfCnpj();
             if (orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item.Length == 14)
             {
+                dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfse_camacari.ItemChoiceType.Cnpj;
                 dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
             }
             else 
             {
+                dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = nfse_camacari.ItemChoiceType.Cpf;
                 dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
             }
            
@@ -1085,10 +1092,12 @@ namespace plugins
                 
                 if (InfRPSO.Prestador.CpfCnpj.Item.Length == 14)
                 {
+                    dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = nfse_camacari.ItemChoiceType.Cnpj;
                     dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = InfRPSO.Prestador.CpfCnpj.Item;
                 }
                 else
                 {
+                    dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = nfse_camacari.ItemChoiceType.Cpf;
                     dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = InfRPSO.Prestador.CpfCnpj.Item;
                 }
 
