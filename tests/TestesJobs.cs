@@ -112,24 +112,52 @@ namespace tests
         }
 
         [Fact]
-        public void ConverteConsultarLoteRpsResposta_da_a_mesma_nfse()
+        public void Conversoes_das_respostas_dao_as_mesmas_nfse()
         {
-            EnviaLote(Rps("1"));
+            EnviaLote(Rps("1"), Regex.Replace(Rps("2"), "<IdentificacaoTomador>.*</IdentificacaoTomador>", ""));
             proxy_camacari.NfseWSService svc = new proxy_camacari.NfseWSService();
             svc.Url = url;
-            string xml = svc.ConsultarLoteRps("", "<ConsultarLoteRpsEnvio xmlns=\"" + NS + "\"><Prestador><CpfCnpj><Cnpj>" + CNPJ + "</Cnpj></CpfCnpj></Prestador><Protocolo>1</Protocolo></ConsultarLoteRpsEnvio>");
-            nfse_camacari.ConsultarLoteRpsResposta orig = (nfse_camacari.ConsultarLoteRpsResposta)new XmlSerializer(typeof(nfse_camacari.ConsultarLoteRpsResposta)).Deserialize(new StringReader(xml));
+            string prestador = "<Prestador><CpfCnpj><Cnpj>" + CNPJ + "</Cnpj></CpfCnpj></Prestador>";
+            //a prefeitura pode omitir o CodigoPais, que e opcional
+            string xml = svc.ConsultarLoteRps("", "<ConsultarLoteRpsEnvio xmlns=\"" + NS + "\">" + prestador + "<Protocolo>1</Protocolo></ConsultarLoteRpsEnvio>").Replace("<CodigoPais>1058</CodigoPais>", "");
+            string faixa = svc.ConsultarNfsePorFaixa("", "<ConsultarNfseFaixaEnvio xmlns=\"" + NS + "\">" + prestador + "<Faixa><NumeroNfseInicial>1</NumeroNfseInicial><NumeroNfseFinal>2</NumeroNfseFinal></Faixa><Pagina>1</Pagina></ConsultarNfseFaixaEnvio>");
+            plugins.plugin_camacari conversor = new plugins.plugin_camacari();
 
-            ConsultarLoteRpsResposta dest = new plugins.plugin_camacari().ConverteConsultarLoteRpsResposta(orig);
+            ConsultarLoteRpsResposta dest = conversor.ConverteConsultarLoteRpsResposta(Le<nfse_camacari.ConsultarLoteRpsResposta>(xml));
+            ConsultarNfseFaixaResposta destFaixa = conversor.ConverteConsultarNfseResposta(Le<nfse_camacari.ConsultarNfseFaixaResposta>(faixa));
 
-            tcInfNfse nfse = ((ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse[0].Nfse.InfNfse;
+            tcCompNfse[] comps = ((ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse;
+            tcInfNfse nfse = comps[0].Nfse.InfNfse;
             Assert.Equal(4, dest.Situacao);
-            Assert.Equal("1", nfse.Numero);
+            Assert.Equal(new[] { "1", "2" }, new[] { comps[0].Nfse.InfNfse.Numero, comps[1].Nfse.InfNfse.Numero });
+            Assert.Equal(2, ((ConsultarNfseFaixaRespostaListaNfse)destFaixa.Item).CompNfse.Length);
             Assert.Equal(Valores(xml, "CodigoVerificacao")[0], nfse.CodigoVerificacao);
             Assert.Equal(5.00m, nfse.ValoresNfse.ValorIss);
             Assert.Equal(2905701, nfse.OrgaoGerador.CodigoMunicipio);
             Assert.Equal("Suporte tecnico", nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Servico.Discriminacao);
+            Assert.Equal(ItemChoiceType.Cnpj, nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName);
             Assert.Equal("12345678909", nfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador.CpfCnpj.Item);
+            Assert.Null(comps[1].Nfse.InfNfse.DeclaracaoPrestacaoServico.InfDeclaracaoPrestacaoServico.Tomador.IdentificacaoTomador);
+
+            nfse_camacari.CancelarNfseResposta cancelamento = Le<nfse_camacari.CancelarNfseResposta>("<CancelarNfseResposta xmlns=\"" + NS + "\"><RetCancelamento><NfseCancelamento><Confirmacao><Pedido><InfPedidoCancelamento>"
+                + "<IdentificacaoNfse><Numero>1</Numero><CpfCnpj><Cnpj>" + CNPJ + "</Cnpj></CpfCnpj></IdentificacaoNfse><CodigoCancelamento>1</CodigoCancelamento></InfPedidoCancelamento></Pedido>"
+                + "<DataHora>2026-12-10T10:00:00</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>");
+            RetCancelamento cancelada = (RetCancelamento)conversor.ConverteCancelarNfseResposta(cancelamento).Item;
+            Assert.Equal(ItemChoiceType.Cnpj, cancelada.NfseCancelamento[0].Confirmacao.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName);
+        }
+
+        [Fact]
+        public void ConverteGerarNfseEnvio_leva_competencia_aliquota_e_tomador_sem_identificacao()
+        {
+            nfse_camacari.tcInfDeclaracaoPrestacaoServico inf = new plugins.plugin_camacari().ConverteGerarNfseEnvio(Lote(Regex.Replace(Rps("1"), "<IdentificacaoTomador>.*</IdentificacaoTomador>", ""))).Rps.InfDeclaracaoPrestacaoServico;
+            Assert.Equal(new System.DateTime(2026, 12, 10), inf.Competencia);
+            Assert.True(inf.Servico.Valores.AliquotaSpecified);
+            Assert.Equal("Maria", inf.Tomador.RazaoSocial);
+        }
+
+        private static T Le<T>(string xml)
+        {
+            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
         }
     }
 }

@@ -530,6 +530,7 @@ namespace plugins
             InfRPSD.Servico = new nfse_camacari.tcDadosServico();
 
             InfRPSD.Id = InfRPSO_Ps.Id;
+            InfRPSD.Competencia = InfRPSO.Competencia;
 
             nfse_camacari.tcDadosServico InfRPSD_Servico = InfRPSD.Servico;
             tcDadosServico InfRPSO_Servico = InfRPSO.Servico;
@@ -594,6 +595,7 @@ namespace plugins
             InfRPSSDV.DescontoIncondicionado = InfRPSSOV.DescontoIncondicionado;
             InfRPSSDV.DescontoIncondicionadoSpecified = InfRPSSOV.DescontoIncondicionadoSpecified;
             InfRPSSDV.Aliquota = InfRPSSOV.Aliquota;
+            InfRPSSDV.AliquotaSpecified = InfRPSSOV.AliquotaSpecified;
 
             InfRPSD_Servico.ItemListaServico = InfRPSO_Servico.ItemListaServico;
             InfRPSD_Servico.CodigoCnaeSpecified = InfRPSO_Servico.CodigoCnaeSpecified;
@@ -615,14 +617,17 @@ namespace plugins
                 nfse_camacari.tcDadosTomador InfRPSDT = InfRPSD.Tomador;
                 tcDadosTomador InfRPSOT = InfRPSO.Tomador;
 
-                InfRPSDT.IdentificacaoTomador = new nfse_camacari.tcIdentificacaoTomador();
-                if (InfRPSOT.IdentificacaoTomador.CpfCnpj != null)
+                if (InfRPSOT.IdentificacaoTomador != null)
                 {
-                    InfRPSDT.IdentificacaoTomador.CpfCnpj = new nfse_camacari.tcCpfCnpj();
-                    InfRPSDT.IdentificacaoTomador.CpfCnpj.ItemElementName = InfRPSOT.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_camacari.ItemChoiceType.Cpf : nfse_camacari.ItemChoiceType.Cnpj;
-                    InfRPSDT.IdentificacaoTomador.CpfCnpj.Item = InfRPSOT.IdentificacaoTomador.CpfCnpj.Item;
+                    InfRPSDT.IdentificacaoTomador = new nfse_camacari.tcIdentificacaoTomador();
+                    if (InfRPSOT.IdentificacaoTomador.CpfCnpj != null)
+                    {
+                        InfRPSDT.IdentificacaoTomador.CpfCnpj = new nfse_camacari.tcCpfCnpj();
+                        InfRPSDT.IdentificacaoTomador.CpfCnpj.ItemElementName = InfRPSOT.IdentificacaoTomador.CpfCnpj.ItemElementName == ItemChoiceType.Cpf ? nfse_camacari.ItemChoiceType.Cpf : nfse_camacari.ItemChoiceType.Cnpj;
+                        InfRPSDT.IdentificacaoTomador.CpfCnpj.Item = InfRPSOT.IdentificacaoTomador.CpfCnpj.Item;
+                    }
+                    InfRPSDT.IdentificacaoTomador.InscricaoMunicipal = InfRPSOT.IdentificacaoTomador.InscricaoMunicipal;
                 }
-                InfRPSDT.IdentificacaoTomador.InscricaoMunicipal = InfRPSOT.IdentificacaoTomador.InscricaoMunicipal;
                 InfRPSDT.RazaoSocial = InfRPSOT.RazaoSocial;
                 if (InfRPSOT.Endereco != null)
                 {
@@ -1279,20 +1284,23 @@ namespace plugins
 
                     dest.Item = new ConsultarLoteRpsRespostaListaNfse();
 
-                    tcCompNfse[] destN = new tcCompNfse[1];
-
-                    destN[0] = new tcCompNfse();
-
                     nfse_camacari.ConsultarLoteRpsRespostaListaNfse origN = (nfse_camacari.ConsultarLoteRpsRespostaListaNfse)orig.Item;
 
-                    destN[0].Nfse = new tcNfse();
+                    tcCompNfse[] destN = new tcCompNfse[origN.CompNfse.Length];
 
-                    destN[0].Nfse.versao = "2.00";
-                    destN[0].Nfse.InfNfse = new tcInfNfse();
+                    for (int i = 0; i < destN.Length; i++)
+                    {
+                        destN[i] = new tcCompNfse();
 
-                    nfse_camacari.tcInfNfse oN = origN.CompNfse[0].Nfse.InfNfse;
-                    tcInfNfse dN = destN[0].Nfse.InfNfse;
-                    ConverteNfse(oN, dN);
+                        destN[i].Nfse = new tcNfse();
+
+                        destN[i].Nfse.versao = "2.00";
+                        destN[i].Nfse.InfNfse = new tcInfNfse();
+
+                        nfse_camacari.tcInfNfse oN = origN.CompNfse[i].Nfse.InfNfse;
+                        tcInfNfse dN = destN[i].Nfse.InfNfse;
+                        ConverteNfse(oN, dN);
+                    }
 
                     ((ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = destN;
                 }
@@ -1380,20 +1388,23 @@ namespace plugins
 
                 dest.Item = new ConsultarNfseFaixaRespostaListaNfse();
 
-                tcCompNfse[] destN = new tcCompNfse[1];
-
-                destN[0] = new tcCompNfse();
-
                 nfse_camacari.ConsultarNfseFaixaRespostaListaNfse origN = (nfse_camacari.ConsultarNfseFaixaRespostaListaNfse)orig.Item;
 
-                destN[0].Nfse = new tcNfse();
+                tcCompNfse[] destN = new tcCompNfse[origN.CompNfse.Length];
 
-                destN[0].Nfse.versao = "2.00";
-                destN[0].Nfse.InfNfse = new tcInfNfse();
+                for (int i = 0; i < destN.Length; i++)
+                {
+                    destN[i] = new tcCompNfse();
 
-                nfse_camacari.tcInfNfse oN = origN.CompNfse[0].Nfse.InfNfse;
-                tcInfNfse dN = destN[0].Nfse.InfNfse;
-                ConverteNfse(oN, dN);
+                    destN[i].Nfse = new tcNfse();
+
+                    destN[i].Nfse.versao = "2.00";
+                    destN[i].Nfse.InfNfse = new tcInfNfse();
+
+                    nfse_camacari.tcInfNfse oN = origN.CompNfse[i].Nfse.InfNfse;
+                    tcInfNfse dN = destN[i].Nfse.InfNfse;
+                    ConverteNfse(oN, dN);
+                }
                 ((ConsultarNfseFaixaRespostaListaNfse)dest.Item).CompNfse = destN;
 
             }
@@ -1464,7 +1475,7 @@ namespace plugins
                         if (infOrig.IdentificacaoNfse.CpfCnpj != null)
                         {
                             infDest.IdentificacaoNfse.CpfCnpj = new tcCpfCnpj();
-                            infDest.IdentificacaoNfse.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
+                            infDest.IdentificacaoNfse.CpfCnpj.ItemElementName = infOrig.IdentificacaoNfse.CpfCnpj.ItemElementName == nfse_camacari.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
                             infDest.IdentificacaoNfse.CpfCnpj.Item = infOrig.IdentificacaoNfse.CpfCnpj.Item;
                         }
                         infDest.IdentificacaoNfse.InscricaoMunicipal = infOrig.IdentificacaoNfse.InscricaoMunicipal;
@@ -1546,7 +1557,7 @@ private void ConverteNfse(nfse_camacari.tcInfNfse nfseOrig, tcInfNfse nfseDest)
             nfseDest.EnderecoPrestadorServico.CodigoMunicipioSpecified = nfseOrig.PrestadorServico.Endereco.CodigoMunicipioSpecified;
             nfseDest.EnderecoPrestadorServico.CodigoMunicipio = nfseOrig.PrestadorServico.Endereco.CodigoMunicipio;
             nfseDest.EnderecoPrestadorServico.Uf = nfseOrig.PrestadorServico.Endereco.Uf.ToString();
-            nfseDest.EnderecoPrestadorServico.CodigoPais = Int32.Parse(nfseOrig.PrestadorServico.Endereco.CodigoPais);
+            nfseDest.EnderecoPrestadorServico.CodigoPais = Int32.Parse(nfseOrig.PrestadorServico.Endereco.CodigoPais ?? "0");
             nfseDest.EnderecoPrestadorServico.Cep = nfseOrig.PrestadorServico.Endereco.Cep;
         }
 
@@ -1627,7 +1638,7 @@ private void ConverteNfse(nfse_camacari.tcInfNfse nfseOrig, tcInfNfse nfseDest)
         {
             InfRPSD.Prestador = new tcIdentificacaoPrestador();
             InfRPSD.Prestador.CpfCnpj = new tcCpfCnpj();
-            InfRPSD.Prestador.CpfCnpj.ItemElementName = ItemChoiceType.Cpf;
+            InfRPSD.Prestador.CpfCnpj.ItemElementName = InfRPSO.Prestador.CpfCnpj.ItemElementName == nfse_camacari.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
             InfRPSD.Prestador.CpfCnpj.Item = InfRPSO.Prestador.CpfCnpj.Item;
             InfRPSD.Prestador.InscricaoMunicipal = InfRPSO.Prestador.InscricaoMunicipal;
 
@@ -1635,11 +1646,14 @@ private void ConverteNfse(nfse_camacari.tcInfNfse nfseOrig, tcInfNfse nfseDest)
         if (InfRPSO.Tomador != null)
         {
             InfRPSD.Tomador = new tcDadosTomador();
-            InfRPSD.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
-            InfRPSD.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
-            InfRPSD.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = InfRPSO.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_camacari.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
-            InfRPSD.Tomador.IdentificacaoTomador.CpfCnpj.Item = InfRPSO.Tomador.IdentificacaoTomador.CpfCnpj.Item;
-            InfRPSD.Tomador.IdentificacaoTomador.InscricaoMunicipal = InfRPSO.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+            if (InfRPSO.Tomador.IdentificacaoTomador != null)
+            {
+                InfRPSD.Tomador.IdentificacaoTomador = new tcIdentificacaoTomador();
+                InfRPSD.Tomador.IdentificacaoTomador.CpfCnpj = new tcCpfCnpj();
+                InfRPSD.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName = InfRPSO.Tomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfse_camacari.ItemChoiceType.Cpf ? ItemChoiceType.Cpf : ItemChoiceType.Cnpj;
+                InfRPSD.Tomador.IdentificacaoTomador.CpfCnpj.Item = InfRPSO.Tomador.IdentificacaoTomador.CpfCnpj.Item;
+                InfRPSD.Tomador.IdentificacaoTomador.InscricaoMunicipal = InfRPSO.Tomador.IdentificacaoTomador.InscricaoMunicipal;
+            }
             InfRPSD.Tomador.RazaoSocial = InfRPSO.Tomador.RazaoSocial;
             if (InfRPSO.Tomador.Endereco != null)
             {
@@ -1651,7 +1665,7 @@ private void ConverteNfse(nfse_camacari.tcInfNfse nfseOrig, tcInfNfse nfseDest)
                 InfRPSD.Tomador.Endereco.CodigoMunicipioSpecified = InfRPSO.Tomador.Endereco.CodigoMunicipioSpecified;
                 InfRPSD.Tomador.Endereco.CodigoMunicipio = InfRPSO.Tomador.Endereco.CodigoMunicipio;
                 InfRPSD.Tomador.Endereco.Uf = InfRPSO.Tomador.Endereco.Uf.ToString();
-                InfRPSD.Tomador.Endereco.CodigoPais = Int32.Parse(InfRPSO.Tomador.Endereco.CodigoPais);
+                InfRPSD.Tomador.Endereco.CodigoPais = Int32.Parse(InfRPSO.Tomador.Endereco.CodigoPais ?? "0");
                 InfRPSD.Tomador.Endereco.Cep = InfRPSO.Tomador.Endereco.Cep.ToString();
 
             }
