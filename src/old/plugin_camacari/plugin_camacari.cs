@@ -45,10 +45,8 @@ namespace plugins
         public void BeltaroEnviarLoteRps(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
         {            
             nfsecomum.Log.WriteLine("plugin_camacari BeltaroEnviarLoteRps "+VERSAO);
-         	MemoryStream ms = new MemoryStream(512000);
-            Stream stream = (Stream)ms;
-            stream = (Stream)ms;
-            XmlSerializer serializer = (XmlSerializer)null;
+            Stream stream = new MemoryStream(512000);
+            XmlSerializer serializer = null;
             string input = "";
             string str = "";            
             if (envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido != null)
@@ -225,8 +223,7 @@ namespace plugins
             {
                 nfse_camacari.ConsultarLoteRpsEnvio rpsConsultar = ConverteConsultarLoteRpsEnvio(envio);
 
-                MemoryStream ms = new MemoryStream(512000);
-                Stream stream = (Stream)ms;
+                Stream stream = new MemoryStream(512000);
                 XmlSerializer serializer = new XmlSerializer(typeof(nfse_camacari.ConsultarLoteRpsEnvio));
                 serializer.Serialize(stream, rpsConsultar);
 
@@ -352,8 +349,7 @@ namespace plugins
             nfsecomum.Log.WriteLine("plugin_camacari BeltaroConsultarNfseRps "+VERSAO);
             nfse_camacari.ConsultarNfseRpsEnvio rpsConsultar = ConverteConsultarNfseRpsEnvio(envio);
 
-            MemoryStream ms = new MemoryStream(512000);
-            Stream stream = ms;
+            Stream stream = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_camacari.ConsultarNfseRpsEnvio));
             serializer.Serialize(stream, rpsConsultar);            
 
@@ -436,8 +432,7 @@ namespace plugins
             nfsecomum.Log.WriteLine("plugin_camacari BeltaroConsultarNfse "+VERSAO);
             nfse_camacari.ConsultarNfseFaixaEnvio rpsConsultar = ConverteConsultarNfseEnvio(envio);
 
-            MemoryStream ms = new MemoryStream(512000);
-            Stream stream = ms;
+            Stream stream = new MemoryStream(512000);
             XmlSerializer serializer = new XmlSerializer(typeof(nfse_camacari.ConsultarNfseFaixaEnvio));
             serializer.Serialize(stream, rpsConsultar);
 
