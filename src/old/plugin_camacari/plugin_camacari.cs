@@ -519,24 +519,24 @@ namespace plugins
             InfRPSD.Rps = new nfse_camacari.tcInfRps();
             nfse_camacari.tcInfRps InfRPSD_Rps = InfRPSD.Rps;
 
-            tcInfRps InfRPSO_Ps = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
+            tcInfRps InfRPSO_Rps = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps;
             tcInfDeclaracaoPrestacaoServico InfRPSO = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico;
 
             InfRPSD.Servico = new nfse_camacari.tcDadosServico();
 
-            InfRPSD.Id = InfRPSO_Ps.Id;
+            InfRPSD.Id = InfRPSO_Rps.Id;
             InfRPSD.Competencia = InfRPSO.Competencia;
 
             nfse_camacari.tcDadosServico InfRPSD_Servico = InfRPSD.Servico;
             tcDadosServico InfRPSO_Servico = InfRPSO.Servico;
 
-            InfRPSD_Rps.Id = InfRPSO_Ps.Id;
+            InfRPSD_Rps.Id = InfRPSO_Rps.Id;
 
             InfRPSD_Rps.IdentificacaoRps = new nfse_camacari.tcIdentificacaoRps();
-            InfRPSD_Rps.IdentificacaoRps.Numero = InfRPSO_Ps.IdentificacaoRps.Numero;
-            InfRPSD_Rps.IdentificacaoRps.Serie = InfRPSO_Ps.IdentificacaoRps.Serie;
-            InfRPSD_Rps.IdentificacaoRps.Tipo = InfRPSO_Ps.IdentificacaoRps.Tipo;
-            InfRPSD_Rps.DataEmissao = InfRPSO_Ps.DataEmissao;
+            InfRPSD_Rps.IdentificacaoRps.Numero = InfRPSO_Rps.IdentificacaoRps.Numero;
+            InfRPSD_Rps.IdentificacaoRps.Serie = InfRPSO_Rps.IdentificacaoRps.Serie;
+            InfRPSD_Rps.IdentificacaoRps.Tipo = InfRPSO_Rps.IdentificacaoRps.Tipo;
+            InfRPSD_Rps.DataEmissao = InfRPSO_Rps.DataEmissao;
 
             InfRPSD_Servico.ExigibilidadeISS = InfRPSO_Servico.ExigibilidadeISS;
             InfRPSD_Servico.MunicipioIncidenciaSpecified = false;
@@ -553,14 +553,14 @@ namespace plugins
             InfRPSD.IncentivoFiscal = InfRPSO.IncentivoFiscal;
 
 
-            InfRPSD_Rps.Status = InfRPSO_Ps.Status;
+            InfRPSD_Rps.Status = InfRPSO_Rps.Status;
 
-            if (InfRPSO_Ps.RpsSubstituido != null)
+            if (InfRPSO_Rps.RpsSubstituido != null)
             {
                 InfRPSD_Rps.RpsSubstituido = new nfse_camacari.tcIdentificacaoRps();
-                InfRPSD_Rps.RpsSubstituido.Numero = InfRPSO_Ps.RpsSubstituido.Numero;
-                InfRPSD_Rps.RpsSubstituido.Serie = InfRPSO_Ps.RpsSubstituido.Serie;
-                InfRPSD_Rps.RpsSubstituido.Tipo = InfRPSO_Ps.RpsSubstituido.Tipo;
+                InfRPSD_Rps.RpsSubstituido.Numero = InfRPSO_Rps.RpsSubstituido.Numero;
+                InfRPSD_Rps.RpsSubstituido.Serie = InfRPSO_Rps.RpsSubstituido.Serie;
+                InfRPSD_Rps.RpsSubstituido.Tipo = InfRPSO_Rps.RpsSubstituido.Tipo;
             }
 
             InfRPSD_Servico.Valores = new nfse_camacari.tcValoresDeclaracaoServico();
@@ -670,25 +670,25 @@ namespace plugins
                 tcInfDeclaracaoPrestacaoServico InfRPSO = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 InfRPSD.Rps = new nfse_camacari.tcInfRps();
                 nfse_camacari.tcInfRps InfRPSD_Rps = InfRPSD.Rps;
-                tcInfRps InfRPSO_Ps = InfRPSO.Rps;
+                tcInfRps InfRPSO_Rps = InfRPSO.Rps;
                 InfRPSD.Competencia = InfRPSO.Competencia;
                 InfRPSD.Servico = new nfse_camacari.tcDadosServico();
-                InfRPSD.Id = "IdRps" + InfRPSO_Ps.IdentificacaoRps.Numero + InfRPSO_Ps.IdentificacaoRps.Serie;
+                InfRPSD.Id = "IdRps" + InfRPSO_Rps.IdentificacaoRps.Numero + InfRPSO_Rps.IdentificacaoRps.Serie;
                 nfse_camacari.tcDadosServico InfRPSD_Servico = InfRPSD.Servico;
                 tcDadosServico InfRPSO_Servico = InfRPSO.Servico;
                 InfRPSD_Rps.IdentificacaoRps = new nfse_camacari.tcIdentificacaoRps();
-                InfRPSD_Rps.IdentificacaoRps.Numero = InfRPSO_Ps.IdentificacaoRps.Numero;
-                InfRPSD_Rps.IdentificacaoRps.Serie = InfRPSO_Ps.IdentificacaoRps.Serie;
-                InfRPSD_Rps.IdentificacaoRps.Tipo = InfRPSO_Ps.IdentificacaoRps.Tipo;
-                InfRPSD_Rps.DataEmissao = InfRPSO_Ps.DataEmissao;
-                InfRPSD_Rps.Status = InfRPSO_Ps.Status;
+                InfRPSD_Rps.IdentificacaoRps.Numero = InfRPSO_Rps.IdentificacaoRps.Numero;
+                InfRPSD_Rps.IdentificacaoRps.Serie = InfRPSO_Rps.IdentificacaoRps.Serie;
+                InfRPSD_Rps.IdentificacaoRps.Tipo = InfRPSO_Rps.IdentificacaoRps.Tipo;
+                InfRPSD_Rps.DataEmissao = InfRPSO_Rps.DataEmissao;
+                InfRPSD_Rps.Status = InfRPSO_Rps.Status;
                 nfsecomum.Log.WriteLine("aki");
-                if (InfRPSO_Ps.RpsSubstituido != null)
+                if (InfRPSO_Rps.RpsSubstituido != null)
                 {
                     InfRPSD_Rps.RpsSubstituido = new nfse_camacari.tcIdentificacaoRps();
-                    InfRPSD_Rps.RpsSubstituido.Numero = InfRPSO_Ps.RpsSubstituido.Numero;
-                    InfRPSD_Rps.RpsSubstituido.Serie = InfRPSO_Ps.RpsSubstituido.Serie;
-                    InfRPSD_Rps.RpsSubstituido.Tipo = InfRPSO_Ps.RpsSubstituido.Tipo;
+                    InfRPSD_Rps.RpsSubstituido.Numero = InfRPSO_Rps.RpsSubstituido.Numero;
+                    InfRPSD_Rps.RpsSubstituido.Serie = InfRPSO_Rps.RpsSubstituido.Serie;
+                    InfRPSD_Rps.RpsSubstituido.Tipo = InfRPSO_Rps.RpsSubstituido.Tipo;
                 }
                 nfsecomum.Log.WriteLine("aki2");
                 InfRPSD.RegimeEspecialTributacaoSpecified = InfRPSO.RegimeEspecialTributacaoSpecified;
@@ -833,9 +833,9 @@ namespace plugins
                 tcInfDeclaracaoPrestacaoServico InfRPSO = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
                 InfRPSD.Rps = new nfse_camacari.tcInfRps();
                 nfse_camacari.tcInfRps InfRPSD_Rps = InfRPSD.Rps;
-                tcInfRps InfRPSO_Ps = InfRPSO.Rps;
+                tcInfRps InfRPSO_Rps = InfRPSO.Rps;
 
-                InfRPSD.Id = "IdRps" + InfRPSO_Ps.IdentificacaoRps.Numero + InfRPSO_Ps.IdentificacaoRps.Serie;
+                InfRPSD.Id = "IdRps" + InfRPSO_Rps.IdentificacaoRps.Numero + InfRPSO_Rps.IdentificacaoRps.Serie;
 
                 InfRPSD.Competencia = InfRPSO.Competencia;
                 InfRPSD.Servico = new nfse_camacari.tcDadosServico();
@@ -843,11 +843,11 @@ namespace plugins
                 tcDadosServico InfRPSO_Servico = InfRPSO.Servico;
 
                 InfRPSD_Rps.IdentificacaoRps = new nfse_camacari.tcIdentificacaoRps();
-                InfRPSD_Rps.IdentificacaoRps.Numero = InfRPSO_Ps.IdentificacaoRps.Numero;
-                InfRPSD_Rps.IdentificacaoRps.Serie = InfRPSO_Ps.IdentificacaoRps.Serie;
-                InfRPSD_Rps.IdentificacaoRps.Tipo = InfRPSO_Ps.IdentificacaoRps.Tipo;
-                InfRPSD_Rps.DataEmissao = InfRPSO_Ps.DataEmissao;
-                InfRPSD_Rps.Status = InfRPSO_Ps.Status;
+                InfRPSD_Rps.IdentificacaoRps.Numero = InfRPSO_Rps.IdentificacaoRps.Numero;
+                InfRPSD_Rps.IdentificacaoRps.Serie = InfRPSO_Rps.IdentificacaoRps.Serie;
+                InfRPSD_Rps.IdentificacaoRps.Tipo = InfRPSO_Rps.IdentificacaoRps.Tipo;
+                InfRPSD_Rps.DataEmissao = InfRPSO_Rps.DataEmissao;
+                InfRPSD_Rps.Status = InfRPSO_Rps.Status;
                 InfRPSD_Rps.RpsSubstituido = null;
                 InfRPSD.RegimeEspecialTributacaoSpecified = InfRPSO.RegimeEspecialTributacaoSpecified;
                 InfRPSD.RegimeEspecialTributacao = InfRPSO.RegimeEspecialTributacao;
@@ -999,20 +999,20 @@ namespace plugins
 
             for (int i = 0; i < orig.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps; i++)
             {
-                tcInfRps InfRPSO_Ps = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
+                tcInfRps InfRPSO_Rps = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Rps;
                 tcInfDeclaracaoPrestacaoServico InfRPSO = orig.EnviarLoteRpsEnvio.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico;
 
-                string idRPS = InfRPSO_Ps.IdentificacaoRps.Numero + InfRPSO_Ps.IdentificacaoRps.Serie;
+                string idRPS = InfRPSO_Rps.IdentificacaoRps.Numero + InfRPSO_Rps.IdentificacaoRps.Serie;
 
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Id = "rps" + idRPS;
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps = new nfse_camacari.tcInfRps();
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps = new nfse_camacari.tcIdentificacaoRps();
                 dest.SubstituicaoNfse.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = numeroOriginalNotaSubstituir;
-                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = InfRPSO_Ps.IdentificacaoRps.Numero;
-                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = InfRPSO_Ps.IdentificacaoRps.Serie;
-                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = InfRPSO_Ps.IdentificacaoRps.Tipo;
-                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = InfRPSO_Ps.DataEmissao;
-                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.Status = InfRPSO_Ps.Status;
+                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero = InfRPSO_Rps.IdentificacaoRps.Numero;
+                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie = InfRPSO_Rps.IdentificacaoRps.Serie;
+                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo = InfRPSO_Rps.IdentificacaoRps.Tipo;
+                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.DataEmissao = InfRPSO_Rps.DataEmissao;
+                dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Rps.Status = InfRPSO_Rps.Status;
 
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.Competencia = InfRPSO.Competencia;
                 dest.SubstituicaoNfse.Rps.InfDeclaracaoPrestacaoServico.RegimeEspecialTributacaoSpecified = InfRPSO.RegimeEspecialTributacaoSpecified;
