@@ -48,7 +48,7 @@ namespace plugins
             Stream stream = new MemoryStream(512000);
             XmlSerializer serializer = null;
             string input = "";
-            string str = "";            
+            string respRPS = "";            
             if (envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.RpsSubstituido != null)
             {
                 nfsecomum.Log.WriteLine("OPERACAO SubstituirNfse()");
@@ -86,18 +86,18 @@ namespace plugins
                 {
                     svc.ClientCertificates.Add(certificado);
                 }
-                str = svc.SubstituirNfse(CABECALHO, input);
-                nfsecomum.Log.WriteLine("RESPOSTA\r\n" + str);
+                respRPS = svc.SubstituirNfse(CABECALHO, input);
+                nfsecomum.Log.WriteLine("RESPOSTA\r\n" + respRPS);
 
 
                 string protocolo = envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Numero + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Serie + "." + envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Rps.IdentificacaoRps.Tipo;
 
 
                 doc.XmlResolver = null;
-                doc.LoadXml(str);
-                if (str.Contains("ListaMensagemRetorno"))
+                doc.LoadXml(respRPS);
+                if (respRPS.Contains("ListaMensagemRetorno"))
                 {
-                    resposta = ConverteEnviarLoteRpsResposta(str, envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote);
+                    resposta = ConverteEnviarLoteRpsResposta(respRPS, envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote);
                     return;
                 }
                 string dataRecebimento = doc.GetElementsByTagName("DataEmissao")[0].InnerText;
@@ -157,9 +157,9 @@ namespace plugins
                 }
                 
 
-                str = svc.RecepcionarLoteRps(CABECALHO, input);
-                nfsecomum.Log.WriteLine("RESPOSTA\r\n" + str);
-                resposta = ConverteEnviarLoteRpsResposta(str, envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote);
+                respRPS = svc.RecepcionarLoteRps(CABECALHO, input);
+                nfsecomum.Log.WriteLine("RESPOSTA\r\n" + respRPS);
+                resposta = ConverteEnviarLoteRpsResposta(respRPS, envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote);
 
             }
 
@@ -299,10 +299,10 @@ namespace plugins
                 else
                 {
 
-                    string comp = "";
-                    resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + Funcoes.FunGenericas.MontaCompNfse(docR.InnerXml, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, ref comp) + "</ListaNfse></ConsultarLoteRpsResposta>";
+                    string numeroNfse = "";
+                    resposta = "<ConsultarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><Situacao>4</Situacao><ListaNfse>" + Funcoes.FunGenericas.MontaCompNfse(docR.InnerXml, envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, ref numeroNfse) + "</ListaNfse></ConsultarLoteRpsResposta>";
                     resposta = resposta.Replace("<Serie></Serie>", "<Serie>xx</Serie>");
-                    if (comp != "")
+                    if (numeroNfse != "")
                     {
                         string path = "lotes/" + envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "/";
                         if (DentroDaPasta("lotes", path))
@@ -319,7 +319,7 @@ namespace plugins
                                 if (DentroDaPasta(path, file))
                                 {
                                     StreamWriter swnfe = new StreamWriter(file);
-                                    swnfe.WriteLine(comp);
+                                    swnfe.WriteLine(numeroNfse);
                                     swnfe.Close();
                                 }
                                 else
@@ -380,9 +380,9 @@ namespace plugins
 
             if (respRPS.Contains("<CompNfse"))
             {
-                string nome = "";
-                resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + Funcoes.FunGenericas.MontaCompNfse(respRPS, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, ref nome) + "</ConsultarNfseRpsResposta>";
-                if (nome != "")
+                string numeroNfse = "";
+                resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" + Funcoes.FunGenericas.MontaCompNfse(respRPS, envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item, ref numeroNfse) + "</ConsultarNfseRpsResposta>";
+                if (numeroNfse != "")
                 {
                     string path = "lotes/" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "/";
                     string file = path + "/" + envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero + "." + envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Serie;
@@ -393,7 +393,7 @@ namespace plugins
                             Directory.CreateDirectory(path);
                         }
                         StreamWriter swnfe = new StreamWriter(file);
-                        swnfe.WriteLine(nome);
+                        swnfe.WriteLine(numeroNfse);
                         swnfe.Close();
                     }
                     else
@@ -1686,9 +1686,9 @@ private void ConverteNfse(nfse_camacari.tcInfNfse nfseOrig, tcInfNfse nfseDest)
 
             if (DentroDaPasta("lotes", fileNfe) && File.Exists(fileNfe))
             {
-                StreamReader srLog = new StreamReader(fileNfe);
-                numNfe = srLog.ReadLine();
-                srLog.Close();
+                StreamReader srNfe = new StreamReader(fileNfe);
+                numNfe = srNfe.ReadLine();
+                srNfe.Close();
 
                 if (numNfe == "")
                 {
